@@ -591,4 +591,14 @@ namespace Brirotia
             base.OnFormClosing(e);
         }
     }
+
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.Run(new MainForm());
+        }
+    }
 }
