@@ -556,7 +556,7 @@ namespace Brirotia
 
             Show(pageDone);
             AcceptButton = hasSk ? btnOpenSk : btnClose;
-            (hasSk ? (Control)btnOpenSk : (Control)btnClose).Focus();
+            (hasSk ? btnOpenSk : btnClose).Focus();
         }
 
         void OpenSk()
