@@ -104,8 +104,8 @@ namespace Brirotia
             if (Sys.SkExe == null)
             {
                 existing = null;
-                List<string> lo = Sys.SkLeftovers();
-                if (lo.Count > 0) { WipeLeftoversOnShown(lo); return; }
+                List<string> leftovers = Sys.SkLeftovers();
+                if (leftovers.Count > 0) { WipeLeftoversOnShown(leftovers); return; }
                 Show(pageChoose);
             }
             else if ((existing = Installer.DetectExisting()) != null)
@@ -424,14 +424,14 @@ namespace Brirotia
             installSk = false;
             if (Sys.SkExe == null)
             {
-                DialogResult np = MessageBox.Show(this,
+                DialogResult answer = MessageBox.Show(this,
                     "SKLauncher no está instalado en este PC y hace falta para jugar al modpack.\n\n" +
                     "¿Quieres que lo instale yo automáticamente?\n\n" +
                     "Se descargará SKLauncher " + Pack.SkVersion + " (unos " + Pack.SkSetupMb + " MB) " +
                     "de su página oficial y se instalará solo, sin que tengas que hacer nada. " +
                     "Necesita Internet.",
                     "Instalar SKLauncher", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-                if (np != DialogResult.Yes)
+                if (answer != DialogResult.Yes)
                 {
                     MessageBox.Show(this,
                         "Sin SKLauncher no se puede instalar el modpack.\n\n" +
